@@ -1,0 +1,4 @@
+namespace MediaLibrary.AVLib.Data
+{
+    public delegate int AVHWAccel_end_frame(ref AVCodecContext avctx);
+}
