@@ -72,20 +72,19 @@ namespace MediaLibrary.Helpers
             return (WaveOutWrapper.WaveOutCallbackData)Marshal.PtrToStructure(ptr, typeof(WaveOutWrapper.WaveOutCallbackData));
         }
         /// <summary>
-        /// Returns the address of the named field inside the struct at ptr. Uses ToInt32, so it
-        /// holds only for addresses that fit in 32 bits; in a 64-bit process ToInt32 throws when
-        /// the value does not fit.
+        /// Returns the address of the named field inside the struct at ptr, with 64-bit arithmetic
+        /// so that it holds in 32-bit and 64-bit processes alike.
         /// </summary>
         public static IntPtr OffsetOf(IntPtr ptr, Type type, string fieldName)
         {
-            return new IntPtr(ptr.ToInt32() + Marshal.OffsetOf(type, fieldName).ToInt32());
+            return new IntPtr(ptr.ToInt64() + Marshal.OffsetOf(type, fieldName).ToInt64());
         }
         /// <summary>
-        /// Adds a byte offset to an address, with the same 32-bit limit as the field overload.
+        /// Adds a byte offset to an address, with the same 64-bit arithmetic as the field overload.
         /// </summary>
         public static IntPtr OffsetOf(IntPtr ptr, int offset)
         {
-            return new IntPtr(ptr.ToInt32() + offset);
+            return new IntPtr(ptr.ToInt64() + offset);
         }
         /// <summary>
         /// Reads or writes one field directly in unmanaged memory, which avoids copying the whole

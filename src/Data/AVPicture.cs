@@ -1,0 +1,9 @@
+namespace MediaLibrary.AVLib.Data
+{
+    /// <summary>
+    /// Native AVPicture; no field of it is read, so it is passed around opaquely.
+    /// </summary>
+    public struct AVPicture
+    {
+    }
+}
