@@ -10,14 +10,14 @@ namespace MediaLibrary.Helpers
         /// </summary>
         public static void GetAspectSize(int width, int height, int surfaceWidth, int surfaceHeight, out int scaledWidth, out int scaledHeight)
         {
-            if ((long)width * surfaceHeight > (long)surfaceWidth * height)
+            if (width * surfaceHeight > surfaceWidth * height)
             {
                 scaledWidth = surfaceWidth;
-                scaledHeight = (int)((long)height * surfaceWidth / width);
+                scaledHeight = height * surfaceWidth / width;
             }
             else
             {
-                scaledWidth = (int)((long)width * surfaceHeight / height);
+                scaledWidth = width * surfaceHeight / height;
                 scaledHeight = surfaceHeight;
             }
         }
