@@ -212,13 +212,6 @@ namespace MediaLibrary.AVLib
 			// Set before the loop so IsDecodingRunning is true as soon as the worker starts.
 			_decodingWorkerBusy = true;
 
-			// Clears the end flag left by a previous run so consumers wait for new packets again.
-			if (HasAudioStream)
-				_audioPacketProcessor.SetEof(false);
-
-			if (HasVideoStream)
-				_videoPacketProcessor.SetEof(false);
-
 			while (!((BackgroundWorker)sender).CancellationPending)
 			{
 				// Holds the seek lock per packet so a seek never runs while av_read_frame uses the
@@ -438,6 +431,14 @@ namespace MediaLibrary.AVLib
 			_sessionId = ++sessionId;
 			_decodingWorker = new BackgroundWorker {WorkerSupportsCancellation = true};
 			_decodingWorker.DoWork += DecodingWorkerDoWork;
+
+			// Clears the end flag left by a previous run so consumers wait for new packets again.
+			if (HasAudioStream)
+				_audioPacketProcessor.SetEof(false);
+
+			if (HasVideoStream)
+				_videoPacketProcessor.SetEof(false);
+
 			_decodingWorker.RunWorkerAsync();
 		}
 

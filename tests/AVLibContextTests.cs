@@ -164,11 +164,7 @@ namespace MediaLibrary.Tests
             var oldSession = sessionId;
             context.RunDecoding(ref _sessionId);
             pts = 0;
-            // The reader may not have started yet; until it does, GetFrame finds no packet.
-            var got = false;
-            for (var i = 0; i < 100 && !got; i++)
-                got = context.GetFrame(out sessionId, ref bitmap, ref pts, 32, 24) || Sleep();
-            Assert.True(got);
+            Assert.True(context.GetFrame(out sessionId, ref bitmap, ref pts, 32, 24));
             Assert.Equal(0, pts);
             Assert.NotEqual(oldSession, sessionId);
             context.Close();
@@ -181,12 +177,6 @@ namespace MediaLibrary.Tests
             context.Close();
             Assert.Throws<InvalidOperationException>(() => context.Close());
             Assert.Throws<AVLibException>(() => AVLibContext.RegisterAll());
-        }
-
-        private static bool Sleep()
-        {
-            Thread.Sleep(10);
-            return false;
         }
 
         /// <summary>
