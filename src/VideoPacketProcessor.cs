@@ -201,9 +201,9 @@ namespace MediaLibrary.AVLib
 		private static long GetPts(AVPacket packet)
 		{
 			// long.MinValue is the library's no-value marker; falls back to dts, then takes the
-			// smaller of the two.
+			// smaller of the two where dts holds a value.
 			var pts = packet.pts != long.MinValue ? packet.pts : packet.dts;
-			return packet.dts < pts ? packet.dts : pts;
+			return packet.dts != long.MinValue && packet.dts < pts ? packet.dts : pts;
 		}
 
 		private void CopyFrameToMemory(IntPtr framePtr)

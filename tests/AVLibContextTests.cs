@@ -89,6 +89,20 @@ namespace MediaLibrary.Tests
         }
 
         [Fact]
+        public void PacketsWithoutDtsAreTimedByTheirPts()
+        {
+            var context = Start("h264.mkv");
+            var bitmap = new Bitmap(1, 1);
+            long pts = 0;
+            int sessionId;
+
+            Assert.True(context.GetFrame(out sessionId, ref bitmap, ref pts, 32, 24));
+            Assert.True(pts >= 0);
+            Assert.Equal(Color.Red.ToArgb(), Nearest(bitmap.GetPixel(16, 2)));
+            context.Close();
+        }
+
+        [Fact]
         public void VideoIsWrittenToMemoryBottomUpInPaddedRows()
         {
             var context = Start("av.avi");

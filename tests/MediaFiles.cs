@@ -7,7 +7,8 @@ namespace MediaLibrary.Tests
     /// <summary>
     /// Media files made once for the tests with Debian's ffmpeg: 2 s of 64x48 video at 25 fps, red
     /// above blue, with a 440 Hz tone (mpeg4 + mp2 in AVI); a 6-channel audio-only file; a
-    /// video-only file; and a text file.
+    /// video-only file; the picture as H.264 in Matroska, whose first packets have no dts; and a
+    /// text file.
     /// </summary>
     public class MediaFiles : IDisposable
     {
@@ -21,6 +22,7 @@ namespace MediaLibrary.Tests
             Make("av.avi", Picture + " " + Tone + " -t 2 -c:v mpeg4 -c:a mp2");
             Make("six.wav", Tone + " -t 1 -ac 6 -c:a pcm_s16le");
             Make("video.avi", Picture + " -t 1 -c:v mpeg4");
+            Make("h264.mkv", Picture + " -t 1 -c:v libx264 -pix_fmt yuv420p");
             File.WriteAllText(Path("text.txt"), "This is not a media file.");
         }
 
