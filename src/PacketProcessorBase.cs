@@ -34,7 +34,7 @@ namespace MediaLibrary.AVLib
         }
         /// <summary>
         /// Byte budget for queued payloads; a producer blocks in AddPacket while adding the next
-        /// packet would reach it.
+        /// packet would reach it, unless the queue is empty.
         /// </summary>
         protected virtual int MaxSize
         {
@@ -77,16 +77,17 @@ namespace MediaLibrary.AVLib
             return packetPtr;
         }
         /// <summary>
-        /// Blocks the calling thread until the packet fits under MaxSize, then stores a private
-        /// copy of it.
+        /// Blocks the calling thread until the packet fits under MaxSize or the queue is empty,
+        /// then stores a private copy of it.
         /// </summary>
         public void AddPacket(IntPtr packetPtr)
         {
             lock (_queueLock)
             {
                 // Re-checks after every wake, since a pulse may come from another add or a Clear
-                // rather than a dequeue.
-                while (_size + MarshalHelper.PtrToAVPacket(packetPtr).size >= MaxSize)
+                // rather than a dequeue. A packet at or over the budget still goes into an empty
+                // queue, or it would wait forever.
+                while (_packetQueue.Count > 0 && _size + MarshalHelper.PtrToAVPacket(packetPtr).size >= MaxSize)
                     WaitQueue();
                 // Gives the packet its own data buffer before the struct is copied, so the caller
                 // may reuse its packet afterwards.

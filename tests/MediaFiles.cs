@@ -7,8 +7,8 @@ namespace MediaLibrary.Tests
     /// <summary>
     /// Media files made once for the tests with Debian's ffmpeg: 2 s of 64x48 video at 25 fps, red
     /// above blue, with a 440 Hz tone (mpeg4 + mp2 in AVI); a 6-channel audio-only file; a
-    /// video-only file; the picture as H.264 in Matroska, whose first packets have no dts; and a
-    /// text file.
+    /// video-only file; the picture as H.264 in Matroska, whose first packets have no dts; one
+    /// uncompressed 2048x2048 frame, a packet larger than the video queue's limit; and a text file.
     /// </summary>
     public class MediaFiles : IDisposable
     {
@@ -23,6 +23,7 @@ namespace MediaLibrary.Tests
             Make("six.wav", Tone + " -t 1 -ac 6 -c:a pcm_s16le");
             Make("video.avi", Picture + " -t 1 -c:v mpeg4");
             Make("h264.mkv", Picture + " -t 1 -c:v libx264 -pix_fmt yuv420p");
+            Make("large.avi", "-f lavfi -i color=c=red:size=2048x2048 -frames:v 1 -c:v rawvideo -pix_fmt bgr24");
             File.WriteAllText(Path("text.txt"), "This is not a media file.");
         }
 
