@@ -51,40 +51,59 @@ namespace MediaLibrary.AVLib
 		{
 			LockQueue();
 
-			// Holds the queue lock across decode and copy so Clear cannot free data mid-frame.
-			var result = GetFrame(ref pts, width, height);
+			try
+			{
+				// Holds the queue lock across decode and copy so Clear cannot free data mid-frame;
+				// it is released even when scaling or the copy throws.
+				var result = GetFrame(ref pts, width, height);
 
-			if (result)
-				CopyFrameToMemory(framePtr, surfaceWidth, surfaceHeight);
+				if (result)
+					CopyFrameToMemory(framePtr, surfaceWidth, surfaceHeight);
 
-			UnlockQueue();
-			return result;
+				return result;
+			}
+			finally
+			{
+				UnlockQueue();
+			}
 		}
 
 		public bool GetFrame(IntPtr framePtr, ref long pts, int width, int height)
 		{
 			LockQueue();
 
-			var result = GetFrame(ref pts, width, height);
+			try
+			{
+				var result = GetFrame(ref pts, width, height);
 
-			if (result)
-				CopyFrameToMemory(framePtr);
+				if (result)
+					CopyFrameToMemory(framePtr);
 
-			UnlockQueue();
-			return result;
+				return result;
+			}
+			finally
+			{
+				UnlockQueue();
+			}
 		}
 
 		public bool GetFrame(ref Bitmap bitmap, ref long pts, int width, int height)
 		{
 			LockQueue();
 
-			var result = GetFrame(ref pts, width, height);
+			try
+			{
+				var result = GetFrame(ref pts, width, height);
 
-			if (result)
-				CopyFrameToBitmap(ref bitmap);
+				if (result)
+					CopyFrameToBitmap(ref bitmap);
 
-			UnlockQueue();
-			return result;
+				return result;
+			}
+			finally
+			{
+				UnlockQueue();
+			}
 		}
 
 		private bool GetFrame(ref long pts, int width, int height)

@@ -185,12 +185,49 @@ namespace MediaLibrary.Tests
         }
 
         [Fact]
+        public void AFrameLargerThanTheQueueLimitIsStillQueued()
+        {
+            var context = Start("large.avi");
+            var bitmap = new Bitmap(1, 1);
+            long pts = 0;
+            int sessionId;
+            var got = false;
+
+            Assert.True(ReturnsInTime(() => got = context.GetFrame(out sessionId, ref bitmap, ref pts, 32, 24)));
+            Assert.True(got);
+            context.Close();
+        }
+
+        [Fact]
+        public void AFailedScaleLeavesTheQueueToOtherReaders()
+        {
+            var context = Start("av.avi");
+            var bitmap = new Bitmap(1, 1);
+            long pts = 0;
+            int sessionId;
+
+            Assert.ThrowsAny<Exception>(() => context.GetFrame(out sessionId, ref bitmap, ref pts, 0, 0));
+            Assert.True(ReturnsInTime(() => context.GetFrame(out sessionId, ref bitmap, ref pts, 32, 24)));
+            context.Close();
+        }
+
+        [Fact]
         public void CloseAndRegisterAllRefuseASecondTime()
         {
             var context = new AVLibContext(_files.Path("av.avi"));
             context.Close();
             Assert.Throws<InvalidOperationException>(() => context.Close());
             Assert.Throws<AVLibException>(() => AVLibContext.RegisterAll());
+        }
+
+        /// <summary>
+        /// Runs the call on another thread and tells whether it returned within ten seconds.
+        /// </summary>
+        private static bool ReturnsInTime(ThreadStart call)
+        {
+            var thread = new Thread(call) { IsBackground = true };
+            thread.Start();
+            return thread.Join(10000);
         }
 
         /// <summary>
