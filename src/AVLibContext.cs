@@ -128,7 +128,16 @@ namespace MediaLibrary.AVLib
 				RegisterAll();
 			}
 
-			InitializeMediaFile(disableAudio, disableVideo);
+			try
+			{
+				InitializeMediaFile(disableAudio, disableVideo);
+			}
+			catch
+			{
+				// Closes what was opened before the failure: codecs and the format context.
+				Close();
+				throw;
+			}
 
 			// One packet struct reused by every av_read_frame call; the processors take the packet
 			// from it through AddPacket.
@@ -209,9 +218,6 @@ namespace MediaLibrary.AVLib
 
 		public void DecodingWorkerDoWork(object sender, DoWorkEventArgs e)
 		{
-			// Set before the loop so IsDecodingRunning is true as soon as the worker starts.
-			_decodingWorkerBusy = true;
-
 			while (!((BackgroundWorker)sender).CancellationPending)
 			{
 				// Holds the seek lock per packet so a seek never runs while av_read_frame uses the
@@ -439,6 +445,9 @@ namespace MediaLibrary.AVLib
 			if (HasVideoStream)
 				_videoPacketProcessor.SetEof(false);
 
+			// Set before the worker starts so IsDecodingRunning is true at once, and a Stop or
+			// Close that follows right away still stops the reader.
+			_decodingWorkerBusy = true;
 			_decodingWorker.RunWorkerAsync();
 		}
 
