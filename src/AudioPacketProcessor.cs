@@ -90,21 +90,32 @@ namespace MediaLibrary.AVLib
 		private DecodedAudio DecodePacket(IntPtr packetPtr)
 		{
 			var packet = MarshalHelper.PtrToAVPacket(packetPtr);
+			var decodedData = new byte[0];
 
-			var audio_size = _audioBufferSize;
-			// audio_size goes in as buffer capacity and comes back as bytes written.
-			var length = AVLibInterop.avcodec_decode_audio3(_audioCodecCtxPtr, _audioBufferPtr, ref audio_size, packetPtr);
-
-			if (length > 0)
+			// A packet may hold several frames and each call decodes only the first, returning the
+			// bytes it used; the rest goes in again until the packet is used up or a call fails.
+			for (var used = 0; used < packet.size; )
 			{
-				var decodedData = new byte[audio_size];
-				Marshal.Copy(_audioBufferPtr, decodedData, 0, audio_size);
+				var audio_size = _audioBufferSize;
+				// audio_size goes in as buffer capacity and comes back as bytes written.
+				var length = AVLibInterop.avcodec_decode_audio3(_audioCodecCtxPtr, _audioBufferPtr, ref audio_size, packetPtr);
 
-				return new DecodedAudio(packet.pts, packet.duration, decodedData);
+				if (length <= 0)
+					break;
+
+				Array.Resize(ref decodedData, decodedData.Length + audio_size);
+				Marshal.Copy(_audioBufferPtr, decodedData, decodedData.Length - audio_size, audio_size);
+				used += length;
+				MarshalHelper.SetIntPtrFieldValue(packetPtr, typeof(AVPacket), "data", packet.data.OffsetOf(used));
+				MarshalHelper.SetInt32FieldValue(packetPtr, typeof(AVPacket), "size", packet.size - used);
 			}
 
+			// The packet gets its own data and size back, so it is freed whole.
+			MarshalHelper.SetIntPtrFieldValue(packetPtr, typeof(AVPacket), "data", packet.data);
+			MarshalHelper.SetInt32FieldValue(packetPtr, typeof(AVPacket), "size", packet.size);
+
 			// Failed decode yields an empty packet, so the caller just moves to the next one.
-			return new DecodedAudio(packet.pts, packet.duration, new byte[0]);
+			return new DecodedAudio(packet.pts, packet.duration, decodedData);
 		}
 	}
 }
