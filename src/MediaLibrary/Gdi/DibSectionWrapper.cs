@@ -96,8 +96,9 @@ namespace MediaLibrary.Gdi
 			if (throwIfNotAllocated && !_isDibSectionAllocated)
 				throw new InvalidOperationException("DibSection is not allocated");
 
-			GdiInterop.DeleteObject(_dibSectionPtr);
+			// The DC goes first: a bitmap still selected into a DC can't be deleted.
 			GdiInterop.DeleteDC(_hdcMemPtr);
+			GdiInterop.DeleteObject(_dibSectionPtr);
 
 			_isDibSectionAllocated = false;
 		}
