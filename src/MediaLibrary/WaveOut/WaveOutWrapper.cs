@@ -27,8 +27,8 @@ namespace MediaLibrary.WaveOut
         private int _blockSize;
         private int _currentBlock;
         /// <summary>
-        /// Blocks not yet handed to the driver; AudioLoop decrements it after each write and the
-        /// driver callback increments it when a block is done.
+        /// Blocks not yet handed to the driver; AudioLoop decrements it after each write the device
+        /// takes and the driver callback increments it when a block is done.
         /// </summary>
         private volatile int _freeBlocks = BlocksCount;
         private IntPtr _headersBufferPtr;
@@ -73,17 +73,15 @@ namespace MediaLibrary.WaveOut
             {
                 lock (_counterLock)
                 {
-                    if (_audioBlockCompleaded != null)
-                    {
-                        // dwUser holds the unmanaged WaveOutCallbackData that AudioLoop allocated
-                        // for this block.
-                        IntPtr dataPtr = new IntPtr((long)MarshalHelper.PtrToWAVEHDR(param1).dwUser);
-                        WaveOutCallbackData callbackData = MarshalHelper.PtrToWaveOutCallbackData(dataPtr);
-                        // Freed only while a handler is subscribed; with none, the allocation for
-                        // this block is never released.
-                        Marshal.FreeHGlobal(dataPtr);
-                        _audioBlockCompleaded.Invoke(callbackData.SessionId, callbackData.Pts);
-                    }
+                    // dwUser holds the unmanaged WaveOutCallbackData that AudioLoop allocated for
+                    // this block; it is freed whether or not a handler is subscribed.
+                    IntPtr dataPtr = new IntPtr((long)MarshalHelper.PtrToWAVEHDR(param1).dwUser);
+                    WaveOutCallbackData callbackData = MarshalHelper.PtrToWaveOutCallbackData(dataPtr);
+                    Marshal.FreeHGlobal(dataPtr);
+                    // Read once, so a handler removed on another thread can't leave a null here.
+                    AudioBlockCompleadedHandler handler = _audioBlockCompleaded;
+                    if (handler != null)
+                        handler.Invoke(callbackData.SessionId, callbackData.Pts);
                     _freeBlocks++;
                 }
             }
@@ -94,7 +92,8 @@ namespace MediaLibrary.WaveOut
             public long Pts;
         }
         /// <summary>
-        /// Stops playback, closes the device and frees the format buffer; a second call throws.
+        /// Stops playback, closes the device and frees the block and format buffers; a second call
+        /// throws.
         /// </summary>
         public void Close()
         {
@@ -109,6 +108,7 @@ namespace MediaLibrary.WaveOut
                 WaveOutInterop.MmResult result = WaveOutInterop.waveOutClose(_hWaveOutPtr);
                 if (result != WaveOutInterop.MmResult.NoError)
                     throw new Exception("Can't close WAVE_MAPPER device");
+                FreeBlocksMemory();
                 _waveOutOpened = false;
             }
             if (_waveFormatPtr != IntPtr.Zero)
@@ -258,11 +258,13 @@ namespace MediaLibrary.WaveOut
                 Marshal.StructureToPtr(callbackData, dataPtr, true);                
                 MarshalHelper.SetIntPtrFieldValue(GetHeaderPtr(_currentBlock), typeof (WaveOutInterop.WAVEHDR), "dwUser", dataPtr);
                 WaveOutInterop.waveOutPrepareHeader(_hWaveOutPtr, GetHeaderPtr(_currentBlock), (uint)Marshal.SizeOf(typeof(WaveOutInterop.WAVEHDR)));
-                // The header is prepared and written for every block, even when the device
-                // reported an error.
-                WaveOutInterop.waveOutWrite(_hWaveOutPtr, GetHeaderPtr(_currentBlock), (uint) Marshal.SizeOf(typeof(WaveOutInterop.WAVEHDR)));
-                lock (_counterLock)
-                    _freeBlocks--;
+                // The header is prepared and written for every block, but only a block the device
+                // took counts as queued: a rejected one never gets a done message.
+                if (WaveOutInterop.waveOutWrite(_hWaveOutPtr, GetHeaderPtr(_currentBlock), (uint) Marshal.SizeOf(typeof(WaveOutInterop.WAVEHDR))) == WaveOutInterop.MmResult.NoError)
+                    lock (_counterLock)
+                        _freeBlocks--;
+                else
+                    Marshal.FreeHGlobal(dataPtr);
                 // With every block queued, this waits until the driver returns one.
                 while (_freeBlocks == 0)
                     Thread.Sleep(10);
