@@ -19,9 +19,9 @@ namespace MediaLibrary.AVLib.Data
         /// <summary>
         /// Hardware frame callbacks, called in this order: start, one or more slices, then end.
         /// </summary>
-        public AVHWAccel_start_frame AnonymousMember1;
-        public AVHWAccel_decode_slice AnonymousMember2;
-        public AVHWAccel_end_frame AnonymousMember3;
+        public AVHWAccel_start_frame start_frame;
+        public AVHWAccel_decode_slice decode_slice;
+        public AVHWAccel_end_frame end_frame;
         public int priv_data_size;
     }
 }

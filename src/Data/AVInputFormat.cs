@@ -18,20 +18,20 @@ namespace MediaLibrary.AVLib.Data
         /// Probe, open, read, close, seek and timestamp callbacks, in the order of the native
         /// table.
         /// </summary>
-        public AVInputFormat_read_probe AnonymousMember1;
-        public AVInputFormat_read_header AnonymousMember2;
-        public AVInputFormat_read_packet AnonymousMember3;
-        public AVInputFormat_read_close AnonymousMember4;
-        public AVInputFormat_read_seek AnonymousMember5;
-        public AVInputFormat_read_timestamp AnonymousMember6;
+        public AVInputFormat_read_probe read_probe;
+        public AVInputFormat_read_header read_header;
+        public AVInputFormat_read_packet read_packet;
+        public AVInputFormat_read_close read_close;
+        public AVInputFormat_read_seek read_seek;
+        public AVInputFormat_read_timestamp read_timestamp;
         public int flags;
         [MarshalAs(UnmanagedType.LPStr)]
         public String extensions;
         public int value;
-        public AVInputFormat_read_play AnonymousMember7;
-        public AVInputFormat_read_pause AnonymousMember8;
+        public AVInputFormat_read_play read_play;
+        public AVInputFormat_read_pause read_pause;
         public IntPtr codec_tag;
-        public AVInputFormat_read_seek2 AnonymousMember9;
+        public AVInputFormat_read_seek2 read_seek2;
         public IntPtr metadata_conv;
         /// <summary>
         /// Points to the next registered input format, forming a linked list that ends at zero.

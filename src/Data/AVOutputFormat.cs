@@ -22,12 +22,12 @@ namespace MediaLibrary.AVLib.Data
         /// <summary>
         /// Write callbacks run header first, packets next, trailer last.
         /// </summary>
-        public AVOutputFormat_write_header AnonymousMember1;
-        public AVOutputFormat_write_packet AnonymousMember2;
-        public AVOutputFormat_write_trailer AnonymousMember3;
+        public AVOutputFormat_write_header write_header;
+        public AVOutputFormat_write_packet write_packet;
+        public AVOutputFormat_write_trailer write_trailer;
         public int flags;
-        public AVOutputFormat_set_parameters AnonymousMember4;
-        public AVOutputFormat_interleave_packet AnonymousMember5;
+        public AVOutputFormat_set_parameters set_parameters;
+        public AVOutputFormat_interleave_packet interleave_packet;
         public IntPtr codec_tag;
         public AVEnums.CodecID subtitle_codec;
         public IntPtr metadata_conv;

@@ -17,7 +17,7 @@ namespace MediaLibrary.AVLib.Data
         public int stream_index;
         public int flags;
         public int duration;
-        public AVPacket_destruct AnonymousMember1;
+        public AVPacket_destruct destruct;
         public IntPtr priv;
         public long pos;
         public long convergence_duration;

@@ -20,9 +20,9 @@ namespace MediaLibrary.AVLib.Data
         /// <summary>
         /// I/O callbacks receive the opaque pointer as their first argument.
         /// </summary>
-        public _read_packet AnonymousMember1;
-        public _write_packet AnonymousMember2;
-        public _seek AnonymousMember3;
+        public _read_packet read_packet;
+        public _write_packet write_packet;
+        public _seek seek;
         public long pos;
         public int must_flush;
         public int eof_reached;
@@ -32,9 +32,9 @@ namespace MediaLibrary.AVLib.Data
         public uint checksum;
         [MarshalAs(UnmanagedType.LPStr)]
         public String checksum_ptr;
-        public _update_checksum AnonymousMember4;
+        public _update_checksum update_checksum;
         public int error;
-        public _read_pause AnonymousMember5;
-        public _read_seek AnonymousMember6;
+        public _read_pause read_pause;
+        public _read_seek read_seek;
     }
 }
