@@ -493,8 +493,7 @@ namespace MediaLibrary.AVLib
 		{
 			// Read before dequeuing, so a stop during the wait leaves the old id with this data.
 			sessionId = _sessionId;
-			var dec = _audioPacketProcessor.DequeueDecodedData(bytesToRead);
-			return dec;
+			return _audioPacketProcessor.DequeueDecodedData(bytesToRead);
 		}
 
 		public bool GetFrame(out int sessionId, ref Bitmap bitmap, ref long pts, int width, int height)

@@ -15,7 +15,7 @@ namespace MediaLibrary.AVLib
         /// </summary>
         public static double av_q2d(AVRational a)
         {
-            return (double)a.num / (double)a.den;
+            return (double)a.num / a.den;
         }
 
         public static string TimeString(long value)

@@ -80,7 +80,7 @@ namespace MediaLibrary.AVLib
 			// Scales packet duration by the fraction consumed; e.g. duration 100 over 4000 bytes,
 			// index 1000 gives 25.
 			var pts = (long)(_currentPacket.Duration * (_currentPacketIndex * (1f / _currentPacket.DecodedData.Length)));
-			var duration = (long) ((float) buf.Length*(_currentPacket.Duration*(1f/_currentPacket.DecodedData.Length)));
+			var duration = (long) (buf.Length*(_currentPacket.Duration*(1f/_currentPacket.DecodedData.Length)));
 
 			var result = new DecodedAudio(_currentPacket.Pts + pts, duration, buf);
 			UnlockQueue();
