@@ -46,8 +46,8 @@ namespace MediaLibrary.Gdi
 
 		public bool BitBlt()
 		{
-			// Copies the whole memory bitmap to the control at origin 0,0.
-			return GdiInterop.BitBlt(_controlHdc, 0, 0, _width, _height, _hdcMemPtr, 0, 0, 13369376);
+			// Copies the whole memory bitmap to the control at origin 0,0 (SRCCOPY).
+			return GdiInterop.BitBlt(_controlHdc, 0, 0, _width, _height, _hdcMemPtr, 0, 0, 0x00CC0020);
 		}
 
 		private void AllocateDibSection(IntPtr controlHdc, int width, int height)

@@ -75,7 +75,7 @@ namespace MediaLibrary.WaveOut
                 {
                     // dwUser holds the unmanaged WaveOutCallbackData that AudioLoop allocated for
                     // this block; it is freed whether or not a handler is subscribed.
-                    IntPtr dataPtr = new IntPtr((long)MarshalHelper.PtrToWAVEHDR(param1).dwUser);
+                    IntPtr dataPtr = MarshalHelper.PtrToWAVEHDR(param1).dwUser;
                     WaveOutCallbackData callbackData = MarshalHelper.PtrToWaveOutCallbackData(dataPtr);
                     Marshal.FreeHGlobal(dataPtr);
                     // Read once, so a handler removed on another thread can't leave a null here.
@@ -182,7 +182,7 @@ namespace MediaLibrary.WaveOut
             _channels = channels;
             // About 1/22050 of the byte rate, rounded, then times 1024; at 176400 bytes a second,
             // 8 * 1024 = 8192 bytes, about 46 ms per block. Never below 1024 bytes.
-            _blockSize = Convert.ToInt32((float)waveFormat.nAvgBytesPerSec * 4.5351473e-05f)*1024;
+            _blockSize = Convert.ToInt32(waveFormat.nAvgBytesPerSec * (1f / 22050))*1024;
             if (_blockSize < 1024) _blockSize = 1024;
             AllocateBlocksMemory();
             _waveOutOpened = true;
